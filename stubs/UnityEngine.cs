@@ -188,7 +188,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
     }
@@ -652,7 +651,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             foreach (MonoBehaviour behaviour in Live())
             {
