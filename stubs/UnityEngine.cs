@@ -231,10 +231,7 @@ namespace UnityEngine
         {
             if (obj is GameObject gameObject)
             {
-                Transform transform = gameObject.transform;
-                if (transform.parent != null) transform.parent._children.Remove(transform);
-                SceneManager._roots.Remove(gameObject);
-                transform.parent = null;
+                gameObject.transform.Detach();
                 foreach (MonoBehaviour behaviour in gameObject.GetComponentsInChildren<MonoBehaviour>(true))
                     PlayerLoop.Send(behaviour, "OnDestroy");
             }
@@ -360,14 +357,21 @@ namespace UnityEngine
         {
             Vector3 worldPosition = position;
             Quaternion worldRotation = rotation;
-            if (this.parent != null) this.parent._children.Remove(this);
-            else SceneManager._roots.Remove(gameObject);
+            Detach();
             this.parent = parent;
             if (parent != null) parent._children.Add(this);
             else SceneManager._roots.Add(gameObject);
             if (!worldPositionStays) return;
             position = worldPosition;
             rotation = worldRotation;
+        }
+
+        // Takes the object out of its parent's children, or, for a root, out of the scene.
+        internal void Detach()
+        {
+            if (parent != null) parent._children.Remove(this);
+            else SceneManager._roots.Remove(gameObject);
+            parent = null;
         }
 
         // Takes a slash-separated path of child names.
