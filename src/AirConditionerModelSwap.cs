@@ -433,7 +433,7 @@ namespace AirConditionerAlive
             Camera camera = Camera.main;
             // The grille side is picked once, toward wherever the main camera is at creation time;
             // with no main camera it falls back to -forward.
-            Vector3 sideways = camera != null && Vector3.Dot(camera.transform.position - bounds.center, forward) > 0f
+            Vector3 grilleSide = camera != null && Vector3.Dot(camera.transform.position - bounds.center, forward) > 0f
                 ? forward
                 : -forward;
 
@@ -449,11 +449,11 @@ namespace AirConditionerAlive
             {
                 // 0.75 of the depth lies beyond the face at 0.5, so the stream starts just outside
                 // the grille. Its direction is about 19° below horizontal, from atan(0.30 / 0.86).
-                Vector3 grilleCentre = bounds.center - up * (heightOverBody * 0.43f) + sideways * (depthOverBody * 0.75f);
-                Vector3 direction = (sideways * 0.86f - up * 0.30f).normalized;
+                Vector3 grilleCentre = bounds.center - up * (heightOverBody * 0.43f) + grilleSide * (depthOverBody * 0.75f);
+                Vector3 direction = (grilleSide * 0.86f - up * 0.30f).normalized;
                 stream.transform.position = grilleCentre;
                 stream.transform.rotation = Quaternion.LookRotation(direction, up);
-                Logger.LogInfo("B airflow at " + stream.transform.position + " toward " + sideways);
+                Logger.LogInfo("B airflow at " + stream.transform.position + " toward " + grilleSide);
             }
 
             ParticleSystem system = stream.AddComponent<ParticleSystem>();
@@ -556,18 +556,18 @@ namespace AirConditionerAlive
             Transform[] transforms = model.GetComponentsInChildren<Transform>(true);
             for (int index = 0; index < ventNames.Length; index++)
             {
-                Transform parentVent = null;
+                Transform vent = null;
                 foreach (Transform candidate in transforms)
                 {
                     if (candidate.name == ventNames[index])
                     {
-                        parentVent = candidate;
+                        vent = candidate;
                         break;
                     }
                 }
-                if (parentVent == null)
+                if (vent == null)
                     throw new Exception("Missing ceiling vent " + ventNames[index]);
-                Renderer ventRenderer = parentVent.GetComponent<Renderer>();
+                Renderer ventRenderer = vent.GetComponent<Renderer>();
                 if (ventRenderer == null)
                     throw new Exception("Ceiling vent has no renderer: " + ventNames[index]);
 
@@ -722,9 +722,9 @@ namespace AirConditionerAlive
                 // Dividing by fade − 1 lets position reach exactly 1 on the last sample.
                 float position = (float)i / (fade - 1);
                 // Sine and cosine gains keep the summed power level through the crossfade.
-                float fadeInOverlap = Mathf.Sin(0.5f * Mathf.PI * position);
+                float fadeIn = Mathf.Sin(0.5f * Mathf.PI * position);
                 float fadeOut = Mathf.Cos(0.5f * Mathf.PI * position);
-                fanSource[i] = fanSource[sourceSamples + i] * fadeOut + fanSource[i] * fadeInOverlap;
+                fanSource[i] = fanSource[sourceSamples + i] * fadeOut + fanSource[i] * fadeIn;
             }
 
             float[] samples = new float[sourceSamples];
