@@ -75,8 +75,7 @@ namespace AirConditionerAlive
                     Logger.LogError("Could not load airconditioner bundle.");
                 else
                 {
-                    GameObject[] prefabs = _bundle.LoadAllAssets<GameObject>();
-                    foreach (GameObject prefab in prefabs)
+                    foreach (GameObject prefab in _bundle.LoadAllAssets<GameObject>())
                     {
                         if (prefab.name == "AirConditionerReplacement") _replacementB = prefab;
                     }
@@ -99,8 +98,7 @@ namespace AirConditionerAlive
                     Logger.LogError("Could not load ceilingairconditioner bundle.");
                 else
                 {
-                    GameObject[] prefabs = _ceilingBundle.LoadAllAssets<GameObject>();
-                    foreach (GameObject prefab in prefabs)
+                    foreach (GameObject prefab in _ceilingBundle.LoadAllAssets<GameObject>())
                     {
                         if (prefab.name == "CeilingAirConditionerReplacement") _replacementCeiling = prefab;
                     }
