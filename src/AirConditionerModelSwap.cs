@@ -505,11 +505,11 @@ namespace AirConditionerAlive
                 _airMaterial.name = "ACAlive Soft Air";
                 _airMaterial.SetFloat("_Surface", 1f);
                 _airMaterial.SetFloat("_Blend", 0f);
-                // Standard alpha blending with no depth writes, in the transparent queue (3000).
+                // Standard alpha blending with no depth writes, in the transparent queue.
                 _airMaterial.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
                 _airMaterial.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
                 _airMaterial.SetInt("_ZWrite", 0);
-                _airMaterial.renderQueue = 3000;
+                _airMaterial.renderQueue = (int)RenderQueue.Transparent;
                 _airMaterial.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
 
                 const int size = 32;
